@@ -153,9 +153,10 @@ namespace RebroLauncher
                 }
 
                 ResponseStatus res = CheckAccount(server, port, useSsl, proxy, loginOptionArgs);
-                if (res.Status == ResponseStatus.StatusType.Success && loginOptionArgs.Method == LoginOptionArgs.MethodType.LOGIN)
+                if (res.Status == ResponseStatus.StatusType.Success)
                 {
-                    authUserID = user;
+                    if (loginOptionArgs.Method == LoginOptionArgs.MethodType.LOGIN)
+                        authUserID = user;
                 }
                 else if (!string.IsNullOrEmpty(settings.SubLoginServer))
                 {
