@@ -1010,6 +1010,36 @@ namespace LicenseManager
 			}
 		}
 
+		/// <summary>設定を既定のXmlファイルへ保存します。</summary>
+		public void Save()
+		{
+			// XMLドキュメントを作成
+			XmlDocument document = new XmlDocument();
+			document.AppendChild(document.CreateXmlDeclaration("1.0", "utf-8", null));
+			XmlElement parent = document.CreateElement("Settings");
+			document.AppendChild(parent);
+
+			// すべての値を Value 要素として書き込み
+			foreach (KeyValuePair<string, string> pair in this.dictionary)
+			{
+				XmlElement e = document.CreateElement("Value");
+				e.SetAttribute("Key", pair.Key);
+				e.InnerText = pair.Value;
+				parent.AppendChild(e);
+			}
+
+			try
+			{
+				// Load と同じく URI として解決したパスへ、フォルダを作成してから保存
+				string filename = new Uri(this.path).LocalPath;
+				Directory.CreateDirectory(Path.GetDirectoryName(filename));
+				document.Save(filename);
+			}
+			catch (Exception)
+			{
+			}
+		}
+
 		/// <summary>
 		/// Rebroの起動するEXEのフルパスを取得します
 		/// </summary>

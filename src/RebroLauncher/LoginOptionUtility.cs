@@ -268,7 +268,7 @@ namespace RebroLauncher
             }
         }
 
-        private static ResponseStatus CheckAccount(string server, int port, bool useSsl, IWebProxy proxy, LoginOptionArgs loginOptionArgs)
+        internal static ResponseStatus CheckAccount(string server, int port, bool useSsl, IWebProxy proxy, LoginOptionArgs loginOptionArgs)
         {
             var schemaPrefix = useSsl ? "https" : "http";
             var url = string.Format("{0}://{1}:{2}/Login", schemaPrefix, server, port);
