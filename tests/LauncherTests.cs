@@ -94,6 +94,20 @@ namespace RebroLauncher.Tests
         }
 
         [Fact]
+        public void ExternalLoginToolHandsTheArgumentsToTheNewProcess()
+        {
+            // 元のプロセスは Ignore で終わって Rebro を起動せず、新しい /LOGIN のプロセスが元の引数で Rebro を起動する
+            Configure(s => s.ExternalAuthExecutablePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExternalLogin.exe"));
+            Environment.SetEnvironmentVariable("EXTERNAL_LOGIN_ACCOUNT", "user1 pass1 7");
+            Assert.Equal(Tuple.Create(0, "Rebro.exe drawing.reb"), Launch("drawing.reb", "mousemove --window %1 -- -20 -30 click 1"));
+
+            // ツールを起動できなければ Message04 を出してダイアログに留まる
+            Operate(On<LoginDialog>(dialog => dialog.externalAuthButton.PerformClick()), Message(), On<LoginDialog>(dialog => dialog.cancelButton.PerformClick()));
+            Assert.Equal(DialogResult.Cancel, new LoginDialog("127.0.0.1", port, false, null, home + "/none.exe", "drawing.reb", "pipe").ShowDialog());
+            Assert.Equal(new[] { LanguageText.LoginOption.Message04 }, messages);
+        }
+
+        [Fact]
         public void SamlLoginTakesTheUserFromThePage()
         {
             StartServer("Saml2");

@@ -31,7 +31,12 @@ namespace RebroLauncher
 
                 var status = LoginOptionUtility.AuthWithoutDialog(settings, loginOptionArgs);
                 if (status.Status == ResponseStatus.StatusType.Success && loginOptionArgs.Method == LoginOptionArgs.MethodType.LOGIN)
-                    StartRebro(settings, "");
+                {
+                    // 外部ツールから起動されたときは、ログイン画面を出している元の RebroLauncher の引数を引き継ぐ
+                    string oldArgs = "";
+                    LoginOptionUtility.GetArgsFromOldProcess(ref oldArgs, PipeName);
+                    StartRebro(settings, oldArgs);
+                }
                 return status.GetStatusCode();
             }
 
