@@ -10,7 +10,9 @@ namespace Rebro
     {
         public static void Main(string[] args)
         {
-            Console.WriteLine(string.Join(" ", Path.GetFileName(Assembly.GetEntryAssembly().Location.Replace('\\', Path.DirectorySeparatorChar)), string.Join(" ", args)).TrimEnd());
+            // Mono は "<フォルダ>\Rebro.exe" をそのまま起動するので、\ もフォルダの区切りとして除く
+            var name = Path.GetFileName(Assembly.GetEntryAssembly().Location.Replace('\\', Path.DirectorySeparatorChar));
+            Console.WriteLine((name + " " + string.Join(" ", args)).TrimEnd());
         }
     }
 }
