@@ -332,7 +332,7 @@ namespace RebroLauncher.Tests
                 {
                     form?.Close();
                 }
-                if (queue.Count == 0 || DateTime.Now > deadline)
+                if (queue.Count == 0 || (form == null && DateTime.Now > deadline))
                     timer.Stop();
             };
             timer.Start();
