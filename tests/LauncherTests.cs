@@ -203,7 +203,7 @@ namespace RebroLauncher.Tests
             // プロキシの代わり: 届いた要求行を返し、ログインには OK と答える
             var proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
-            var requestLine = Task.Run(() =>
+            Func<Task<string>> nextRequestLine = () => Task.Run(() =>
             {
                 using (var client = proxy.AcceptTcpClient())
                 {
@@ -213,6 +213,7 @@ namespace RebroLauncher.Tests
                     return line;
                 }
             });
+            var requestLine = nextRequestLine();
             Directory.CreateDirectory(home + "/.local/share/TALDEVIA Systems/Rebro UpdateData");
             var proxyPort = ((IPEndPoint)proxy.LocalEndpoint).Port.ToString();
             new InternetInfos { IsProxy = true, ProxyType = "1", ProxyAddress = "127.0.0.1", ProxyPort = proxyPort, ProxyUserName = "proxyuser", ProxyUserPswd = "proxypass" }.Save();
@@ -220,6 +221,13 @@ namespace RebroLauncher.Tests
 
             var check = new LoginOptionArgs { ID = "user1", Password = "pass1" };
             var settings = Configure(s => s.LoginServer = "login.rebro.invalid");
+            Assert.Equal(ResponseStatus.StatusType.Success, LoginOptionUtility.AuthWithoutDialog(settings, check).Status);
+            Assert.StartsWith("POST http://login.rebro.invalid:", await requestLine);
+
+            // 自動プロキシスクリプト: スクリプトが返すプロキシを通す
+            File.WriteAllText(home + "/proxy.pac", "function FindProxyForURL(url, host) { return dnsDomainIs(host, '.rebro.invalid') ? 'PROXY 127.0.0.1:" + proxyPort + "; DIRECT' : 'DIRECT'; }");
+            new InternetInfos { IsProxy = true, ProxyType = "2", ProxyScript = new Uri(home + "/proxy.pac").AbsoluteUri }.Save();
+            requestLine = nextRequestLine();
             Assert.Equal(ResponseStatus.StatusType.Success, LoginOptionUtility.AuthWithoutDialog(settings, check).Status);
             Assert.StartsWith("POST http://login.rebro.invalid:", await requestLine);
             proxy.Stop();

@@ -170,7 +170,7 @@ namespace RebroLauncher
                 }
                 else if (ProxyType == "2")
                 {
-                    ret = new WebProxy(ProxyScript, true);
+                    ret = new ScriptWebProxy(ProxyScript);
                 }
             }
             return ret;
