@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Windows.Forms;
@@ -14,7 +13,6 @@ namespace RebroLauncher
     {
         public static int Timeout = 10000;
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool Login(Settings settings, string args, string pipeName)
         {
             IWebProxy proxy = new InternetInfos().GetProxy();
@@ -180,7 +178,6 @@ namespace RebroLauncher
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool GetArgsFromOldProcess(ref string args, string pipeName)
         {
             StreamWriter sw = null;
