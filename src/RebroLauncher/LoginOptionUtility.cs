@@ -69,7 +69,7 @@ namespace RebroLauncher
                             }
                             if (authTypeResult == null)
                             {
-                                MessageBox.Show("サーバーに接続できませんでした。", "レブロ ログイン", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                MessageBox.Show(LanguageText.LoginOption.Message01, LanguageText.LoginOption.Text01, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                 noServer = true;
                                 showServerDialog = true;
                                 continue;
@@ -113,7 +113,7 @@ namespace RebroLauncher
                             }
                             else if (result == DialogResult.Abort)
                             {
-                                MessageBox.Show("ログイン中にエラーが発生しました。", "レブロ ログイン", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                MessageBox.Show(LanguageText.LoginOption.Message02, LanguageText.LoginOption.Text01, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             }
                         }
                     }
