@@ -98,9 +98,8 @@ namespace RebroLauncher
                     //無い場合は古いバージョンなので新規保存
                     if (!string.IsNullOrEmpty(GUID)) return;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var s = ex.Message;
                 }
             }
             Save();
@@ -130,9 +129,8 @@ namespace RebroLauncher
                 sw.Close();
                 sw = null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var osy = ex.Message;
             }
         }
 

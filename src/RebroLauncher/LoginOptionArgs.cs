@@ -100,8 +100,7 @@ namespace RebroLauncher
 		/// <returns>IDに該当する文字列は<c>true</c>。</returns>
 		public static bool IsTarget(string value)
 		{
-			string[] targets = TargetArgs;
-			foreach (string target in targets)
+			foreach (string target in TargetArgs)
 			{
 				if (target.Equals(value, StringComparison.OrdinalIgnoreCase))
 				{

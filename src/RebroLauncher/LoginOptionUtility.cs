@@ -247,8 +247,7 @@ namespace RebroLauncher
                 using (var stream = response.GetResponseStream())
                 {
                     var serializer = new DataContractJsonSerializer(typeof(string[]));
-                    var ret = (string[])serializer.ReadObject(stream);
-                    return ret;
+                    return (string[])serializer.ReadObject(stream);
                 }
             }
             catch (WebException ex)

@@ -134,10 +134,9 @@ namespace RebroLauncher
 		/// <returns>ステータス番号</returns>
 		public int GetStatusCode()
 		{
-			StatusType tmp = status;
-			if (tmp != StatusType.Error)
+			if (status != StatusType.Error)
 			{
-				return -(int)tmp;
+				return -(int)status;
 			}
 			else
 			{
