@@ -230,8 +230,8 @@ namespace RebroLauncher
 
         private static string[] GetAuthType(string server, int port, bool useSsl, IWebProxy proxy)
         {
-            var schemaPrefix = useSsl ? "https" : "http";
-            var url = string.Format("{0}://{1}:{2}/AuthType", schemaPrefix, server, port);
+            var scheme = useSsl ? "https" : "http";
+            var url = string.Format("{0}://{1}:{2}/AuthType", scheme, server, port);
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(url);
@@ -266,8 +266,8 @@ namespace RebroLauncher
 
         internal static ResponseStatus CheckAccount(string server, int port, bool useSsl, IWebProxy proxy, LoginOptionArgs loginOptionArgs)
         {
-            var schemaPrefix = useSsl ? "https" : "http";
-            var url = string.Format("{0}://{1}:{2}/Login", schemaPrefix, server, port);
+            var scheme = useSsl ? "https" : "http";
+            var url = string.Format("{0}://{1}:{2}/Login", scheme, server, port);
 
             var postBody = string.Format("ID={0}&Password={1}", Uri.EscapeDataString(loginOptionArgs.ID), Uri.EscapeDataString(loginOptionArgs.Password));
             var postData = Encoding.UTF8.GetBytes(postBody);

@@ -28,8 +28,8 @@ namespace RebroLauncher
             ClientSize = new Size(480, 560);
             StartPosition = FormStartPosition.CenterScreen;
 
-            var schemaPrefix = useSsl ? "https" : "http";
-            Load += (sender, e) => webBrowser.Navigate(string.Format("{0}://{1}:{2}/Saml2", schemaPrefix, server, port));
+            var scheme = useSsl ? "https" : "http";
+            Load += (sender, e) => webBrowser.Navigate(string.Format("{0}://{1}:{2}/Saml2", scheme, server, port));
         }
 
         public string User { get; set; }
